@@ -52,7 +52,7 @@ public sealed class Service : IDisposable
 
     public string Credential { get { return Path.Combine(Dir, "config", "vr-tecture", "credential.json"); } }
 
-    public void Dispose() { process.Kill(); process.WaitForExit(); }
+    public void Dispose() { process.Kill(); process.WaitForExit(); Directory.Delete(Dir, true); }
 
     public static string Model(string dir, string name, Action<File3dm> fill)
     {
