@@ -104,7 +104,11 @@ public sealed class Host
     public string WaitFor(string pattern)
     {
         for (int i = 0; i < 300; i++, Thread.Sleep(100))
-            lock (output) if (Regex.IsMatch(output.ToString(), pattern)) return Regex.Match(output.ToString(), pattern).Groups[1].Value;
+        {
+            Match m;
+            lock (output) m = Regex.Match(output.ToString(), pattern);
+            if (m.Success) return m.Groups[1].Value;
+        }
         throw new TimeoutException(pattern + " not in:\n" + End());
     }
 
