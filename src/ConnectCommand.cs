@@ -26,8 +26,7 @@ namespace Pritanex.RhinoPlugin
                 RhinoApp.WriteLine("vr-tecture: connected as " + Json.Str(Store.Account, "name", Json.Str(Store.Account, "email", "")) + ". Use vrtDisconnect to connect another account.");
                 return Result.Nothing;
             }
-            const string en = "en";
-            var link = Ui.Wait(() => Api.LinkStart(Environment.MachineName, en));
+            var link = Ui.Wait(() => Api.LinkStart(Environment.MachineName, "en"));
             if (Ui.Fail(link)) return Result.Failure;
             string device = Json.Str(link, "device", "");
             RhinoApp.WriteLine("vr-tecture: approve this code in the browser: " + Json.Str(link, "code", "") + "   (Esc to cancel)");

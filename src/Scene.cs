@@ -88,7 +88,7 @@ namespace Pritanex.RhinoPlugin
             List<RhinoObject> selectedList = new List<RhinoObject>(doc.Objects.GetSelectedObjects(false, false));
             r.SelectionOnly = selectedList.Count > 0;
             IEnumerable<RhinoObject> targets = r.SelectionOnly
-                ? (IEnumerable<RhinoObject>) selectedList
+                ? selectedList
                 : doc.Objects.GetObjectList(settings);
             // Grows over every exported mesh in document units, the same units as the camera
             // locations tested below.
