@@ -261,16 +261,15 @@ namespace Pritanex.RhinoPlugin
                     }
                     else
                     {
-                        string committed;
+                        string prepared;
                         // Each texture file is prepared once per export and shared by every
                         // material that uses it.
-                        if (!textures.TryGetValue(texturePath, out committed))
+                        if (!textures.TryGetValue(texturePath, out prepared))
                         {
-                            bool resized;
-                            committed = Images.Ready(texturePath, tmpDir, limit, out resized);
-                            textures[texturePath] = committed;
+                            prepared = Images.Ready(texturePath, tmpDir, limit, out _);
+                            textures[texturePath] = prepared;
                         }
-                        pbr.ColorTexture = committed;
+                        pbr.ColorTexture = prepared;
                     }
                 }
             }
