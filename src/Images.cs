@@ -10,9 +10,8 @@ namespace Pritanex.RhinoPlugin
         /// A PNG or JPEG that glTF can carry, fitted to limit pixels on its longer side when limit &gt; 0:
         /// the file itself when it already is one, else a new file in tmpDir. Null when it is no image.
         /// </summary>
-        public static string Ready(string path, string tmpDir, int limit, out bool resized)
+        public static string Ready(string path, string tmpDir, int limit)
         {
-            resized = false;
             using (SKCodec codec = SKCodec.Create(path))
             {
                 if (codec == null) return null;
@@ -27,7 +26,6 @@ namespace Pritanex.RhinoPlugin
                 {
                     string ready = Path.Combine(tmpDir, Guid.NewGuid().ToString("N") + (jpeg ? ".jpg" : ".png"));
                     File.WriteAllBytes(ready, data.ToArray());
-                    resized = !fits;
                     return ready;
                 }
             }

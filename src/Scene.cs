@@ -266,7 +266,7 @@ namespace Pritanex.RhinoPlugin
                         // material that uses it.
                         if (!textures.TryGetValue(texturePath, out prepared))
                         {
-                            prepared = Images.Ready(texturePath, tmpDir, limit, out _);
+                            prepared = Images.Ready(texturePath, tmpDir, limit);
                             textures[texturePath] = prepared;
                         }
                         pbr.ColorTexture = prepared;
